@@ -870,9 +870,12 @@ namespace xeeprom
                 }
             }
             Console.WriteLine("");
-            // Display always steps one byte past the region, as if a checksum byte were present,
-            // whether or not the region has a checksum attribute.
-            offset++;
+            // Display steps one byte past the region only for its checksum byte.
+            String strChk = FindAttributeValue(node, "checksum");
+            if ("" != (strChk))
+            {
+                offset++;
+            }
             return (offset);
         }
 

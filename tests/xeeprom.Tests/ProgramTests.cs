@@ -44,6 +44,12 @@ namespace xeeprom.Tests
             return output.Replace("\r\n", "\n");
         }
 
+        // Region A without a checksum, then region B with one.
+        private const String TwoRegions =
+            "<Card type=\"eeprom\" id=\"2\" length=\"16\" fill=\"00\">" +
+            "<A type=\"region\"><P format=\"hex\" length=\"2\" fill=\"00\" retain=\"offset:2\">{0}</P></A>" +
+            "<B type=\"region\" checksum=\"true\"><Q format=\"hex\" length=\"2\" fill=\"00\">{1}</Q></B></Card>";
+
         [Fact]
         public void NoArgumentsAndHelpPrintUsageAndVersionPrintsTheBanner()
         {
@@ -113,6 +119,14 @@ namespace xeeprom.Tests
                 "<X type=\"region\" offset=\"6\" hide=\"true\"><Y format=\"hex\" length=\"2\" fill=\"00\">7F80</Y></X></Card>");
             Assert.Equal("\nEEPROM: Card (Length: 8)\n  R (offset: 0, length: 4 )\n  G\n    Mode = On\n    T (offset: 1, length: 3) = 'abc'\n\n\n" +
                 "    Y (offset: 6, length: 2) = 7F80\n\n\n", Run("-write=l.xml", "-display"));
+        }
+
+        [Fact]
+        public void DisplayAfterARegionWithoutChecksumKeepsTheOffset()
+        {
+            Save("l.xml", String.Format(TwoRegions, "AABB", "CCDD"));
+            String shown = Run("-write=l.xml", "-display");
+            Assert.Contains("  B (offset: 2, length: 3 )\n    Q (offset: 2, length: 2) = CCDD\n", shown);
         }
 
         [Fact]
