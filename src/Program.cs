@@ -829,6 +829,10 @@ namespace xeeprom
                     {
                         offset = verifyField(eeprom, offset, child);
                     }
+                    else if ("group" == type)
+                    {
+                        offset = verifyGroup(eeprom, offset, child);
+                    }
                     else if ("region" == type)
                     {
                         offset = verifyRegion(eeprom, offset, child);

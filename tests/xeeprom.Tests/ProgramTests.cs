@@ -130,6 +130,17 @@ namespace xeeprom.Tests
         }
 
         [Fact]
+        public void VerifyChecksFieldsInAGroupInsideAGroup()
+        {
+            Save("l.xml", "<Card type=\"eeprom\" id=\"3\" length=\"16\" fill=\"00\"><Info type=\"region\" checksum=\"true\">" +
+                "<G type=\"group\"><H type=\"group\"><A format=\"hex\" length=\"2\" fill=\"00\">AABB</A></H>" +
+                "<B format=\"ascii\" length=\"4\" fill=\"00\">XY</B></G></Info></Card>");
+            Assert.Equal("", Run("-write=l.xml", "-verify"));
+            Run("-write=l.xml", "A=1234");
+            Assert.Equal("/Card/Info/G/H/A not valid, found '1234' expected 'AABB'\n", Run("-verify=l.xml"));
+        }
+
+        [Fact]
         public void DataFileIsReadInsteadOfTheDevice()
         {
             Save("l.xml", "<Card type=\"eeprom\" id=\"1\" length=\"4\" fill=\"00\"><T format=\"ascii\" length=\"2\" fill=\"00\">AB</T>" +
