@@ -414,8 +414,7 @@ namespace xeeprom
 
         /// <summary>
         /// Reads length and id from the first top-level node with type="eeprom"; with none found
-        /// both give 0. A null document (no write, verify, display or update file) makes the
-        /// ChildNodes access fail.
+        /// both give 0.
         /// </summary>
         static int GetEEPROMSize(XmlDocument doc)
         {
@@ -1365,10 +1364,13 @@ namespace xeeprom
             }
 
             // Get EEPROM size parameters
-            eepromSize = GetEEPROMSize(writeDoc);
-            if (eeprom == -1)
+            if (writeDoc != null)
             {
-                eeprom = GetEEPROMId(writeDoc);
+                eepromSize = GetEEPROMSize(writeDoc);
+                if (eeprom == -1)
+                {
+                    eeprom = GetEEPROMId(writeDoc);
+                }
             }
 
             // Read eeprom contents
@@ -1383,9 +1385,7 @@ namespace xeeprom
             // savedData is a snapshot taken before any write or update changes eepromData;
             // retain="offset..." fields copy from it, so it must be filled before processUpdate
             // runs.
-            savedData = new byte[eepromSize];
-            // CopyTo throws if the data read is longer than eepromSize; shorter data leaves the
-            // remaining snapshot bytes zero.
+            savedData = new byte[eepromData.Length];
             eepromData.CopyTo(savedData,0);
 
             // Process write 

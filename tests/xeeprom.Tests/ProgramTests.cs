@@ -153,6 +153,13 @@ namespace xeeprom.Tests
         }
 
         [Fact]
+        public void DisplayWithoutLayoutPrintsTheRawTable()
+        {
+            Save("d.xml", "<EEPROM><Data format=\"hex\" length=\"16\" fill=\"00\">AA BB CC DD 57</Data></EEPROM>");
+            Assert.Contains("0000: AA BB CC DD 57 00 00 00 00 00 00 00 00 00 00 00 |    W           |\n", Run("-display", "-data=d.xml"));
+        }
+
+        [Fact]
         public void DeviceAndEepromOptionsChooseWhereToReadAndWrite()
         {
             Save("l.xml", "<Card type=\"eeprom\" id=\"3\" length=\"2\" fill=\"00\"><F format=\"hex\" length=\"2\" fill=\"00\">1234</F></Card>");
