@@ -1310,10 +1310,6 @@ namespace xeeprom
                         writeDoc = verifyDoc;
                     }
                 }
-                else
-                {
-                    verifyDoc = writeDoc;
-                }
             }
 
             if (displayOp)
@@ -1361,6 +1357,12 @@ namespace xeeprom
                 {
                     updateDoc = writeDoc;
                 }
+            }
+
+            // A bare -verify takes the layout the run was given, once all the files are loaded
+            if (verifyOp && (verifyDoc == null))
+            {
+                verifyDoc = writeDoc;
             }
 
             // Get EEPROM size parameters

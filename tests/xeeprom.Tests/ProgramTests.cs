@@ -169,5 +169,14 @@ namespace xeeprom.Tests
             Assert.Equal("5678", Stored("Scsi(1,0,0,0)eeprom5.bin"));
             Assert.Contains("F (offset: 0, length: 2) = 5678", Run("-display=l.xml", "-device=Scsi(1,0,0,0)", "-eeprom=5"));
         }
+
+        [Fact]
+        public void BareVerifyUsesTheDisplayOrUpdateLayout()
+        {
+            Save("l.xml", String.Format(TwoRegions, "0000", "1234"));
+            Run("-write=l.xml");
+            Assert.DoesNotContain("not valid", Run("-display=l.xml", "-verify"));
+            Assert.Equal("/Card/A/P not valid, found '1234' expected '0000'\n", Run("-update=l.xml", "-verify"));
+        }
     }
 }
