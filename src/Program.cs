@@ -953,7 +953,7 @@ namespace xeeprom
             }
             else if ("ascii" == FindAttributeValue(node, "format"))
             {
-                for (int i = 0; i < valStr.Length; i++)
+                for (int i = 0; (i < valStr.Length) && (i < length); i++)
                 {
                     eeprom[offset + i] = Convert.ToByte(valStr[i]);
                 }
@@ -962,7 +962,7 @@ namespace xeeprom
             {
                 byte[] hexData = ToByteArray(valStr);
 
-                for (int i = 0; i < hexData.Length; i++)
+                for (int i = 0; (i < hexData.Length) && (i < length); i++)
                 {
                     eeprom[offset + i] = hexData[i];
                 }
@@ -1413,9 +1413,9 @@ namespace xeeprom
 
             if (displayOp)
             {
-                // Display uses writeDoc, which is the display file only when no write or update
-                // file was given; with no layout at all a raw hex dump is printed.
-                processDisplay(eepromData, writeDoc);
+                // Display uses the display file when one was given, else the run's layout; with no
+                // layout at all a raw hex dump is printed.
+                processDisplay(eepromData, (displayFile.Length > 0) ? displayDoc : writeDoc);
             }
 
             return (0);

@@ -70,6 +70,9 @@ namespace xeeprom.Tests
                 "<G type=\"group\"><Code format=\"hex\" length=\"3\" fill=\"EE\">12</Code></G></Sum></Card>");
             Assert.Equal("Node Nope not found.\n", Run("-write=l.xml", "Name=XY", "Nope=1"));
             Assert.Equal("585920200000FFFF12EEEE12FFFFFFFF", Stored("eeprom1.bin"));
+            // A value longer than its field is cut to the field's length.
+            Run("-write=l.xml", "Name=VWXYZ", "Code=1234567890");
+            Assert.Equal("565758590000FFFF12345664FFFFFFFF", Stored("eeprom1.bin"));
         }
 
         [Fact]
