@@ -82,7 +82,7 @@ namespace xeeprom
                     }
                     else
                     {
-                        str = String.Format(" {0,2:X2}", (byte)(Data[i + col]));
+                        str = String.Format(" {0,2:X2}", Data[i + col]);
                         Console.Write(str);
                     }
                 }
