@@ -310,7 +310,7 @@ namespace xeeprom
             StringBuilder tmp = new StringBuilder("");
             char c;
             int k, m;
-            String tmpVal, tmpFill;
+            String tmpVal;
 
             if (IsHexData(node))
             {
@@ -333,7 +333,6 @@ namespace xeeprom
             }
             else
             {
-                tmpFill = fillStr;
                 tmpVal = ret;
                 for (k = 0; k < tmpVal.Length; k++)
                 {
@@ -347,7 +346,7 @@ namespace xeeprom
                 int numByte = maxLen - tmp.Length;
                 for (m = 0; m < numByte; m++)
                 {
-                    tmp.Append(Convert.ToChar(ToByte(tmpFill)));
+                    tmp.Append(Convert.ToChar(ToByte(fillStr)));
                 }
             }
             return tmp.ToString();
