@@ -1171,7 +1171,7 @@ namespace xeeprom
             int argCnt=0;
             // Arguments without a leading dash are "xpath=value" overrides applied to the layout
             // document; at most 32 fit.
-            String [,] temps = new String[32,2];
+            String [,] overrides = new String[32,2];
             int eeprom = -1;
             char[] delim = {'='};
 
@@ -1259,8 +1259,8 @@ namespace xeeprom
                 }
                 else
                 {
-                    temps[argCnt, 0] = opt;
-                    temps[argCnt, 1] = opt2;
+                    overrides[argCnt, 0] = opt;
+                    overrides[argCnt, 1] = opt2;
                     argCnt++;
                 }
             }
@@ -1283,14 +1283,14 @@ namespace xeeprom
 
                 for (int i = 0; i < argCnt; i++)
                 {
-                    XmlNode node = FindNode( writeDoc, temps[i,0] );
+                    XmlNode node = FindNode( writeDoc, overrides[i,0] );
                     if (node != null)
                     {
-                        SetValue(node, temps[i, 1]);
+                        SetValue(node, overrides[i, 1]);
                     }
                     else
                     {
-                        Console.WriteLine("Node " + temps[i,0] + " not found.");
+                        Console.WriteLine("Node " + overrides[i,0] + " not found.");
                     }
                 }
             }
@@ -1340,14 +1340,14 @@ namespace xeeprom
 
                     for (int i = 0; i < argCnt; i++)
                     {
-                        XmlNode node = FindNode(writeDoc, temps[i, 0]);
+                        XmlNode node = FindNode(writeDoc, overrides[i, 0]);
                         if (node != null)
                         {
-                            SetValue(node, temps[i, 1]);
+                            SetValue(node, overrides[i, 1]);
                         }
                         else
                         {
-                            Console.WriteLine("Node " + temps[i, 0] + " not found.");
+                            Console.WriteLine("Node " + overrides[i, 0] + " not found.");
                         }
                     }
                     updateDoc = writeDoc;
